@@ -118,4 +118,45 @@ namespace BloodMagicCompanion
             return false;
         }
     }
+
+    [HarmonyPatch(typeof(Attack), "GetAttackEitr", new System.Type[] { })]
+    internal static class EitrCostPatch
+    {
+        private static bool Prefix(Attack __instance, Humanoid ___m_character,
+            ItemDrop.ItemData ___m_weapon, ref float __result)
+        {
+            if (!HealthCosts.Applies(__instance, ___m_character, ___m_weapon)) return true;
+            // The converted health cost already includes the eitr, so the cast takes none.
+            __result = 0f;
+            return false;
+        }
+    }
+
+    [HarmonyPatch(typeof(ItemDrop.ItemData), "GetTooltipEitr")]
+    internal static class TooltipEitrPatch
+    {
+        private static bool Prefix(ItemDrop.ItemData __instance, Attack attack, ref float __result)
+        {
+            if (!HealthCosts.Applies(attack, Player.m_localPlayer, __instance)) return true;
+            __result = 0f;
+            return false;
+        }
+    }
+
+    [HarmonyPatch(typeof(ItemDrop.ItemData), "GetTooltip", new System.Type[] { })]
+    internal static class CostTooltipPatch
+    {
+        private static void Postfix(ItemDrop.ItemData __instance, ref string __result)
+        {
+            if (!HealthCosts.Active || !HealthCosts.Tooltips) return;
+            Player player = Player.m_localPlayer;
+            foreach (Attack attack in new Attack[] { __instance.m_shared.m_attack, __instance.m_shared.m_secondaryAttack })
+            {
+                // The cost is shown at the local player's current health and skill.
+                if (HealthCosts.Applies(attack, player, __instance))
+                    __result += "Health cost: " + HealthCosts.Cost(attack, player, __instance)
+                        .ToString("0.#", CultureInfo.InvariantCulture) + "\n";
+            }
+        }
+    }
 }
