@@ -32,6 +32,14 @@ public class Tests
         return staff;
     }
 
+    private static string Tooltip(string settings, string prefab)
+    {
+        Settings(settings);
+        World.StartSession(1);
+        World.SpawnPlayer(200f, 100f, 50f);
+        return Staff(prefab).GetTooltip();
+    }
+
     private static float BloodMagic(Player player)
     {
         return player.GetSkills().GetSkillLevel(Skills.SkillType.BloodMagic);
@@ -64,22 +72,16 @@ public class Tests
     [Fact]
     public void SettingsSkipBadEntriesAndFallBackOutOfRange()
     {
-        Settings("EitrAsCurrentHealthPercentPerPoint = 50\nItemCostMultipliers = StaffSkeleton=2;StaffTroll=500;Bad");
-        World.StartSession(1);
-        World.SpawnPlayer(200f, 100f, 50f);
-        Assert.Equal("Eitr: 0\nHealth cost: 233.8\n", Staff("StaffSkeleton").GetTooltip());
-        Assert.Equal("Eitr: 0\nHealth cost: 116.9\n", Staff("StaffTroll").GetTooltip());
+        string settings = "EitrAsCurrentHealthPercentPerPoint = 50\nItemCostMultipliers = StaffSkeleton=2;StaffTroll=500;Bad";
+        Assert.Equal("Eitr: 0\nHealth cost: 233.8\n", Tooltip(settings, "StaffSkeleton"));
+        Assert.Equal("Eitr: 0\nHealth cost: 116.9\n", Tooltip(settings, "StaffTroll"));
     }
 
     [Fact]
     public void TooltipShowsCostOnlyWhenEnabled()
     {
-        Settings("");
-        World.StartSession(1);
-        World.SpawnPlayer(200f, 100f, 50f);
-        Assert.Equal("Eitr: 0\nHealth cost: 116.9\n", Staff("StaffShield").GetTooltip());
-        Settings("ShowCostInTooltip = false");
-        Assert.Equal("Eitr: 0\n", Staff("StaffShield").GetTooltip());
+        Assert.Equal("Eitr: 0\nHealth cost: 116.9\n", Tooltip("", "StaffShield"));
+        Assert.Equal("Eitr: 0\n", Tooltip("ShowCostInTooltip = false", "StaffShield"));
     }
 
     [Fact]
