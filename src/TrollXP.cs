@@ -173,15 +173,15 @@ namespace BloodMagicCompanion
             {
                 Player local = Player.m_localPlayer;
                 if (local == null || !local.IsOwner()) return;
-                ZDOID requester = packet.ReadZDOID(), troll = packet.ReadZDOID();
+                ZDOID caster = packet.ReadZDOID(), troll = packet.ReadZDOID();
                 ZDOID victim = packet.ReadZDOID(); string receipt = packet.ReadString();
                 // A victim equal to the caster or the troll cannot be a valid enemy hit, so such
                 // packets are dropped before any lookup.
-                if (requester != local.GetZDOID() || victim == requester || victim == troll) return;
+                if (caster != local.GetZDOID() || victim == caster || victim == troll) return;
                 ZDO target = Lookup(victim), creature = Lookup(troll);
                 // The prefab check compares stable hashes, so a report naming some other creature
                 // carrying a copied caster key is still refused.
-                if (creature == null || creature.GetZDOID(CasterKey) != requester
+                if (creature == null || creature.GetZDOID(CasterKey) != caster
                     || creature.GetPrefab() != StringExtensionMethods.GetStableHashCode("Troll_Summoned")
                     || !ReceiptLedger.IsAuthorizedSender(sender,
                         target == null ? (long?)null : target.GetOwner())
